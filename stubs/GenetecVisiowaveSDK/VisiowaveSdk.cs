@@ -97,6 +97,10 @@ namespace GenetecVisiowaveSDK
 
         public void Disconnect()
         {
+            if (IsConnected)
+            {
+                Info("Disconnected from " + Capabilites.Address);
+            }
             m_streams.Clear();
             Capabilites = null;
         }

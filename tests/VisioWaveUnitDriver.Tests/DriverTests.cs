@@ -232,6 +232,7 @@ namespace VisioWaveUnitDriver.Tests
             Guid encoder = Entity(EntityType.VideoEncoder, 1);
 
             Assert.True(m_driver.Disconnect(m_unitGuid).IsOk());
+            Assert.Contains(Traced("Disconnected from 127.0.0.1"), m_trace.ToString());
             Assert.Equal(StatusCode.EntityNotFound, Send(CommandType.Ping, encoder).StatusCode);
         }
     }
