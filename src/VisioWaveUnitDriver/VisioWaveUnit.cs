@@ -93,16 +93,17 @@ namespace VisioWaveUnitDriver
             List<EntityCaps> videoEncoderCapsList = Caps.GetSubEntityCapsList(EntityType.VideoEncoder);
             List<EntityCaps> ptzCapsList = Caps.GetSubEntityCapsList(EntityType.Ptz);
             Port<EmptyValue> ptzCheckCompletionPort = new Port<EmptyValue>();
+            VideoPort[] inputVideoPorts = Array.FindAll(m_sdkUnit.Capabilites.VideoPorts, vp => vp.IsInput == true);
             for (int videoPortIndex = 0; videoPortIndex < videoEncoderCapsList.Count; ++videoPortIndex)
             {
                 var entityCaps = videoEncoderCapsList[videoPortIndex];
 
                 //*** Video Standard detection.
-                if (videoPortIndex < m_sdkUnit.Capabilites.VideoPorts.Length)
+                if (videoPortIndex < inputVideoPorts.Length)
                 {
                     string videoStandard = "pal";
                     ParameterType achievableResolution = ParameterType.PalAchievableResolution;
-                    if (m_sdkUnit.Capabilites.VideoPorts[videoPortIndex].Format.ToLower().Contains("ntsc".ToLower()))
+                    if (inputVideoPorts[videoPortIndex].Format.ToLower().Contains("ntsc".ToLower()))
                     {
                         videoStandard = "ntsc";
                         achievableResolution = ParameterType.NtscAchievableResolution;
