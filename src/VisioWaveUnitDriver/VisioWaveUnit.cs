@@ -103,7 +103,7 @@ namespace VisioWaveUnitDriver
                 {
                     string videoStandard = "pal";
                     ParameterType achievableResolution = ParameterType.PalAchievableResolution;
-                    if (inputVideoPorts[videoPortIndex].Format.ToLower().Contains("ntsc".ToLower()))
+                    if (inputVideoPorts[videoPortIndex].Format.ToLower().Contains("ntsc"))
                     {
                         videoStandard = "ntsc";
                         achievableResolution = ParameterType.NtscAchievableResolution;
